@@ -142,7 +142,7 @@ internal sealed class PinMap : Control
     protected override void OnLayout(LayoutEventArgs e)
     {
         base.OnLayout(e);
-        var s = LogicalToDeviceUnits(26); var m = LogicalToDeviceUnits(6);
+        using var g = CreateGraphics(); var s = (int)Math.Round(26 * g.DpiX / 96); var m = (int)Math.Round(6 * g.DpiX / 96);
         plus.SetBounds(m, m, s, s);
         minus.SetBounds(m, m + s + 2, s, s); // the zoom buttons, at the top-left of the map
     }
@@ -325,7 +325,7 @@ internal sealed class PinMap : Control
             {
                 // The repaint has to be posted to the UI thread. The handle can still be destroyed
                 // between the check and the call, so an exception here is ignored.
-                try { BeginInvoke(Invalidate); } catch { }
+                try { BeginInvoke((Action)Invalidate); } catch { }
             }
         });
         return null;

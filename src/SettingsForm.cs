@@ -9,7 +9,7 @@ sealed class SettingsForm : WinForms.Form
     readonly WinForms.TextBox server = new() { Text = Store.Settings.Server };
     readonly WinForms.TextBox org = new() { Text = Store.Settings.Org };
     readonly WinForms.TextBox email = new() { Text = Store.Settings.Email };
-    readonly WinForms.TextBox password = new() { UseSystemPasswordChar = true, PlaceholderText = "only to sign in again" };
+    readonly WinForms.TextBox password = new() { UseSystemPasswordChar = true };
     readonly WinForms.ComboBox room = new() { DropDownStyle = WinForms.ComboBoxStyle.DropDownList };
     readonly WinForms.Button save = new() { Text = "Save", AutoSize = true, Padding = new(12, 2, 12, 2) };
     readonly WinForms.Label message = new() { AutoSize = true };
@@ -358,5 +358,5 @@ sealed class SettingsForm : WinForms.Form
     /// <summary>
     /// Design values are in 96-DPI units; at 150% scaling Ew(20) gives 30 pixels.
     /// </summary>
-    int Ew(int v) => LogicalToDeviceUnits(v);
+    int Ew(int v) { using var g = System.Drawing.Graphics.FromHwnd(System.IntPtr.Zero); return (int)System.Math.Round(v * g.DpiX / 96); }
 }

@@ -8,12 +8,12 @@ internal sealed class Settings
     public bool Download => OrgDownload.TryGetValue(Org, out var d) && d;
     public bool Nearby => OrgNearby.TryGetValue(Org, out var n) && n;
     [System.Text.Json.Serialization.JsonIgnore]
-    public (double X, double Y)? Pin {
+    public (double Lat, double Lon)? Pin {
         // Pins are keyed by org and room joined with a space; a stored array not of length two
         // reads as no pin.
         get => Pins.TryGetValue(Org + " " + Room, out var v) && v.Length == 2 ? (v[0], v[1]) : null;
         // Setting null removes the entry for the current org and room.
-        set { if (value is { } v) Pins[Org + " " + Room] = [v.X, v.Y]; else Pins.Remove(Org + " " + Room); }
+        set { if (value is { } v) Pins[Org + " " + Room] = [v.Lat, v.Lon]; else Pins.Remove(Org + " " + Room); }
     }
 
     /// <summary>This org's token, or "".</summary>
