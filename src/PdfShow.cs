@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using WinRT.Interop;
 
 using Windows.Data.Pdf;
 using Windows.Storage;
@@ -45,8 +44,8 @@ internal sealed class PdfShow {
     /// Which order names are put in — so “2.png” comes before “10.png”, as anyone asked to go to slide 10 would expect: by number, where there is one, and by letter otherwise.
     [DllImport("shlwapi.dll", CharSet = CharSet.Unicode)]
     static extern int StrCmpLogicalW(string a, string b);
-    /// A run of right-to-left writing.
-    static readonly Regex RtlRun = new("");
+    /// A run of right-to-left writing (Hebrew, Arabic and the other right-to-left blocks), with the spaces between its words, so several words turn back as a whole.
+    static readonly Regex RtlRun = new(@"[\u0590-\u08FF\uFB1D-\uFDFF\uFE70-\uFEFF]+(?:[ \t]+[\u0590-\u08FF\uFB1D-\uFDFF\uFE70-\uFEFF]+)*");
 
     PdfShow(Kind kind, string file, string title, List<Slide> slides, PdfDocument? doc = null, int startAt = 0) {
         this.kind = kind; File = file; Title = title; Slides = slides; this.doc = doc; StartAt = startAt;
