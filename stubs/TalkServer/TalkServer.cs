@@ -62,6 +62,7 @@ internal sealed class Server
     internal IReadOnlyList<JsonObject> Reports => Locked(() => reports.Select(r => r.DeepClone().AsObject()).ToList());
     internal IReadOnlyDictionary<(string Org, string? Room), JsonObject> Places => Locked(() => places.ToDictionary(p => p.Key, p => p.Value.DeepClone().AsObject()));
     internal IReadOnlyList<(string Org, string App, string Title)> Ended => Locked(() => ended.ToList());
+    internal IReadOnlyDictionary<(string Org, string? Room), JsonObject> Current => Locked(() => current.ToDictionary(p => p.Key, p => p.Value.DeepClone().AsObject()));
     internal IReadOnlyList<JsonObject> Welcomes => Locked(() => welcomes.Select(w => w.DeepClone().AsObject()).ToList());
     internal JsonObject? Org(string org) => Locked(() => data["orgs"]![org]?.DeepClone().AsObject());
 
