@@ -52,14 +52,11 @@ internal sealed class Network
 
     public async Task<(JsonNode? answer, string? error)> Send(string kind, JsonObject body)
     {
-        // A token the server no longer takes is asked for again, once.
-        for (int tries = 0; ; tries++)
-        {
-            if (!await CanSend()) return (null, refused);
-            var (status, json) = await Call(HttpMethod.Post, AppInfo.CxPath + "/" + kind, body, token);
-            if (status == 401 && tries == 0) { ForgetToken(); continue; }
-            return (json, Error(status, json));
-        }
+        if (!await CanSend()) return (null, refused);
+        var (status, json) = await Call(HttpMethod.Post, AppInfo.CxPath + "/" + kind, body, token);
+        // A token the server no longer takes is dropped, so the next send asks for a new one.
+        if (status == 401) ForgetToken();
+        return (json, Error(status, json));
     }
 
     /// <summary>Whether a token to send slides with is had, asking for one for the org and room

@@ -81,10 +81,10 @@ internal static class App
         (T)of.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(of)!;
 
     /// <summary>The open window of that kind, once the program has opened it.</summary>
-    public static T Opened<T>() where T : Form
+    public static T Opened<T>(string? kind = null) where T : Form
     {
         T? form = null;
-        Until(() => (form = OnUi(() => Application.OpenForms.OfType<T>().LastOrDefault(f => f.Visible))) is not null);
+        Until(() => (form = OnUi(() => Application.OpenForms.OfType<T>().LastOrDefault(f => f.Visible && (kind is null || f.GetType().Name == kind)))) is not null);
         return form!;
     }
 
