@@ -185,7 +185,9 @@ internal sealed class CodesForm : Form
         // file names stripped out; it names the temp file, the suggested save name and the print
         // job.
         string safe = string.Concat($"{Store.Settings.Org} {Store.Settings.RoomName} {title.Split(' ')[0]}".Split(Path.GetInvalidFileNameChars())).Trim();
-        var card = new TableLayoutPanel { ColumnCount = 1, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = new(0, 0, U(24), 0) };
+        // A column that flows top-down, not a one-column table: Mono's FlowLayoutPanel stretches a
+        // table in its row over the cards after it.
+        var card = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = new(0, 0, U(24), 0) };
         card.Controls.Add(new Label { Text = title, AutoSize = true, Font = new Font(Font, FontStyle.Bold), Margin = new(0, 0, 0, U(6)) });
         var pic = new PictureBox { Size = new Size(U(240), U(240)), SizeMode = PictureBoxSizeMode.Zoom, Cursor = Cursors.Hand, BackColor = Color.White };
         // 10 pixels per module is enough for the 240-unit preview; opening, saving and printing
