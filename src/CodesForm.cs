@@ -32,7 +32,7 @@ internal sealed class CodesForm : Form
 
     public CodesForm()
     {
-        int U(int v) { using var g = Graphics.FromHwnd(IntPtr.Zero); return (int)Math.Round(v * g.DpiX / 96); }
+        int U(int v) => Dpi.Scale(v);
         var cfg = Store.Settings;
         Text = "Solneno — QR codes"; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen;
         AutoSize = true; AutoSizeMode = AutoSizeMode.GrowAndShrink; Padding = new(U(20), U(16), U(20), U(16));
@@ -64,7 +64,7 @@ internal sealed class CodesForm : Form
 
     private void Take(JsonNode j)
     {
-        int U(int v) { using var g = Graphics.FromHwnd(IntPtr.Zero); return (int)Math.Round(v * g.DpiX / 96); }
+        int U(int v) => Dpi.Scale(v);
         langsMax = j["max"]?.GetValue<int>() ?? 6;
         // A choice without a code is dropped; one without a name shows its code as the label.
         var all = (j["choices"]?.AsArray() ?? []).Select(c => ((string?)c?["code"] ?? "", (string?)c?["name"] ?? (string?)c?["code"] ?? "")).Where(c => c.Item1 != "").ToList();
@@ -180,7 +180,7 @@ internal sealed class CodesForm : Form
 
     private Control Card(string title, string url)
     {
-        int U(int v) { using var g = Graphics.FromHwnd(IntPtr.Zero); return (int)Math.Round(v * g.DpiX / 96); }
+        int U(int v) => Dpi.Scale(v);
         // Only the first word of the title goes into the file name, with characters invalid in
         // file names stripped out; it names the temp file, the suggested save name and the print
         // job.

@@ -142,7 +142,7 @@ internal sealed class PinMap : Control
     protected override void OnLayout(LayoutEventArgs e)
     {
         base.OnLayout(e);
-        using var g = CreateGraphics(); var s = (int)Math.Round(26 * g.DpiX / 96); var m = (int)Math.Round(6 * g.DpiX / 96);
+        var s = Dpi.Scale(26); var m = Dpi.Scale(6);
         plus.SetBounds(m, m, s, s);
         minus.SetBounds(m, m + s + 2, s, s); // the zoom buttons, at the top-left of the map
     }

@@ -16,7 +16,7 @@ internal sealed class ReportForm : Form
 
     public ReportForm(string details, bool notSignedIn)
     {
-        int U(int v) { using var g = Graphics.FromHwnd(IntPtr.Zero); return (int)Math.Round(v * g.DpiX / 96); }
+        int U(int v) => Dpi.Scale(v);
         Text = "Solneno — Report a problem"; FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false; MinimizeBox = false; StartPosition = FormStartPosition.CenterScreen;
         AutoSize = true; AutoSizeMode = AutoSizeMode.GrowAndShrink; Padding = new(U(20), U(16), U(20), U(16));

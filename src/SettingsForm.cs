@@ -358,5 +358,5 @@ sealed class SettingsForm : WinForms.Form
     /// <summary>
     /// Design values are in 96-DPI units; at 150% scaling Ew(20) gives 30 pixels.
     /// </summary>
-    int Ew(int v) { using var g = System.Drawing.Graphics.FromHwnd(System.IntPtr.Zero); return (int)System.Math.Round(v * g.DpiX / 96); }
+    int Ew(int v) => Dpi.Scale(v);
 }

@@ -10,7 +10,7 @@ internal sealed class WelcomeForm : Form
 
     public WelcomeForm(string notice)
     {
-        int U(int v) { using var g = Graphics.FromHwnd(IntPtr.Zero); return (int)Math.Round(v * g.DpiX / 96); }
+        int U(int v) => Dpi.Scale(v);
         var s = Store.Settings;
         Text = "Solneno — Welcome slide"; FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false; MinimizeBox = false; StartPosition = FormStartPosition.CenterScreen;
