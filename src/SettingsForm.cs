@@ -271,7 +271,7 @@ sealed class SettingsForm : WinForms.Form
     {
         room.Items.Clear();
         room.Items.Add("No room — the whole org");
-        room.SelectedIndex = 0;
+        // Nothing is selected until the rooms are in, so a Save meanwhile leaves the stored room as it was.
         // A failed fetch yields an empty list, so only "No room" and any stored room show.
         rooms = await Watcher.Shared.Net.Rooms() ?? [];
         foreach (var r in rooms) room.Items.Add(r.Name);
@@ -282,6 +282,7 @@ sealed class SettingsForm : WinForms.Form
         // Plus one for the "No room" entry at index 0.
         if (idx >= 0) room.SelectedIndex = idx + 1;
         else if (chosen != null) { room.Items.Add(Store.Settings.RoomName); room.SelectedIndex = room.Items.Count - 1; }
+        else room.SelectedIndex = 0;
     }
 
     async Task Apply()

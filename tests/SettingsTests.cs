@@ -50,6 +50,23 @@ public sealed class SettingsTests
     }
 
     [Fact]
+    public void SavingWhileTheRoomsAreFetchedKeepsTheChosenRoom()
+    {
+        App.SignIn();
+        // Save is pressed behind the dialog's opening, while its rooms are still on their way.
+        App.OnUi(() =>
+        {
+            foreach (var open in Application.OpenForms.OfType<SettingsForm>().ToList()) open.Close();
+            App.Part<ToolStripMenuItem>(App.Tray, "settings").PerformClick();
+            var form = Application.OpenForms.OfType<SettingsForm>().Last();
+            App.Post(() => App.Part<Button>(form, "save").PerformClick());
+        });
+        var form = App.Opened<SettingsForm>();
+        App.Until(() => form.IsDisposed);
+        Assert.Equal(("r1", "Main hall"), (Store.Settings.Room, Store.Settings.RoomName));
+    }
+
+    [Fact]
     public void SaysWhySendingIsNotReady()
     {
         Store.Cookie = "";
