@@ -105,12 +105,15 @@ internal static class Store
     /// and skipping an immediate repeat.</summary>
     public static void NoteError(string what)
     {
-        // Only the check against the previous message is locked; reading and rewriting the file
-        // happen outside the lock.
-        lock (gate) { if (what == lastNoted) return; lastNoted = what; }
-        // Keeps nineteen old lines so the new one makes twenty.
-        var tail = Read("last-error").Split('\n', StringSplitOptions.RemoveEmptyEntries).TakeLast(19).ToList();
-        tail.Add($"{DateTime.UtcNow:yyyy-MM-ddTHH:mm:ssZ} {what}");
-        Write("last-error", string.Join("\n", tail) + "\n");
+        // The check, the read and the rewrite are one locked step, so two notes at once can't
+        // both rewrite the same old file and lose one line.
+        lock (gate)
+        {
+            if (what == lastNoted) return; lastNoted = what;
+            // Keeps nineteen old lines so the new one makes twenty.
+            var tail = Read("last-error").Split('\n', StringSplitOptions.RemoveEmptyEntries).TakeLast(19).ToList();
+            tail.Add($"{DateTime.UtcNow:yyyy-MM-ddTHH:mm:ssZ} {what}");
+            Write("last-error", string.Join("\n", tail) + "\n");
+        }
     }
 }
