@@ -271,7 +271,7 @@ internal sealed class PinMap : Control
             using (var ring = new SolidBrush(Color.FromArgb(50, 30, 110, 230))) g.FillEllipse(ring, p.X - r, p.Y - r, 2 * r, 2 * r);
             using (var dot = new SolidBrush(Color.FromArgb(30, 110, 230))) g.FillEllipse(dot, p.X - 6, p.Y - 6, 12, 12);
             // The white outline keeps the dot visible on blue tiles.
-            g.DrawEllipse(new Pen(Color.White, 2), p.X - 6, p.Y - 6, 12, 12);
+            using (var edge = new Pen(Color.White, 2)) g.DrawEllipse(edge, p.X - 6, p.Y - 6, 12, 12);
         }
 
         if (pin is (double plat, double plon))
