@@ -106,8 +106,7 @@ internal sealed class PdfShow {
 
     /// A text file's slides: its paragraphs, each a slide apiece — a break between paragraphs is a blank line, as anyone's own text would have.
     static List<string> Paragraphs(string file) {
-        string raw;
-        try { raw = System.IO.File.ReadAllText(file); } catch { raw = ""; }
+        string raw = System.IO.File.ReadAllText(file);   /// a file that won't read says why, not that it has no text
         if (raw.Contains('�')) raw = System.IO.File.ReadAllText(file, System.Text.Encoding.Latin1);   /// not UTF-8 — the text's own bytes, as the file saved them
         string[] whole = Regex.Split(raw.Replace("\r\n", "\n").Replace('\r', '\n'), "\\n[ \\t]*\\n");
         return [.. whole.Select(p => p.Trim()).Where(p => p != "")];
