@@ -230,9 +230,9 @@ internal sealed class Watcher {
 
         if (exporting is { } exp && exp.Title == show.Title) {
             int total = 0;
-            // If the COM slide count fails, total becomes 0, so this tick treats the export as
-            // finished.
-            try { total = (int)((dynamic)pres!).Slides.Count; } catch { total = 0; }
+            // If the COM slide count fails, PowerPoint is busy: the export goes on at a later tick
+            // rather than being taken as finished.
+            try { total = (int)((dynamic)pres!).Slides.Count; } catch { return; }
             // Only one slide is exported per tick, which keeps the show responsive. Next counts
             // from 1, and the export is finished once Next goes past total.
             if (exp.Next <= total) {
