@@ -37,7 +37,8 @@ internal sealed class Network
         try
         {
             using var request = new HttpRequestMessage(method, Root + path);
-            if (Store.Cookie != "") request.Headers.Add("Cookie", Store.Cookie);
+            var cookie = Store.Cookie; // read from its file, so once a call
+            if (cookie != "") request.Headers.Add("Cookie", cookie);
             if (bearer is not null) request.Headers.Authorization = new("Bearer", bearer);
             if (body is not null) request.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
             using var response = await http.SendAsync(request);
