@@ -58,8 +58,8 @@ public sealed class SettingsTests
         {
             foreach (var open in Application.OpenForms.OfType<SettingsForm>().ToList()) open.Close();
             App.Part<ToolStripMenuItem>(App.Tray, "settings").PerformClick();
-            var form = Application.OpenForms.OfType<SettingsForm>().Last();
-            App.Post(() => App.Part<Button>(form, "save").PerformClick());
+            var opened = Application.OpenForms.OfType<SettingsForm>().Last();
+            App.Post(() => App.Part<Button>(opened, "save").PerformClick());
         });
         var form = App.Opened<SettingsForm>();
         App.Until(() => form.IsDisposed);
