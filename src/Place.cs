@@ -94,7 +94,7 @@ internal sealed class PinMap : Control
     static HttpClient MakeClient()
     {
         var h = new HttpClient { Timeout = TimeSpan.FromSeconds(15) }; // a tile that cannot be had must not hold up the repaints behind it
-        h.DefaultRequestHeaders.UserAgent.ParseAdd("Solneno/W.0.20 (+https://solneno.example/)");
+        h.DefaultRequestHeaders.UserAgent.ParseAdd($"{AppInfo.Name}/{AppInfo.Version} (+https://solneno.example/)");
         return h;
     }
 

@@ -47,7 +47,7 @@ internal static class Store
     /// copied settings.json.
     /// </summary>
     public static readonly string Dir = CarryOver(Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Solneno"));
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppInfo.Name));
 
     /// The folder predates the rename: carry the old folder's files over
     /// rather than asking again.

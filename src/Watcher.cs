@@ -47,7 +47,7 @@ internal sealed class Watcher {
         var before = Update;
         // Update is cleared when the server's newest is not ahead. Changed fires only when the
         // value actually changes, so the UI is not redrawn on every check.
-        Update = IsNewer(newest.Value.version, "W.0.20") ? newest : null;
+        Update = IsNewer(newest.Value.version, AppInfo.Version) ? newest : null;
         if (Update != before) Changed?.Invoke();
     }
 
@@ -57,7 +57,7 @@ internal sealed class Watcher {
         var s = Store.Settings;
         var log = Store.Read("last-error").Trim();
         return string.Join("\n", [
-            $"App:       Solneno W.0.20 (Windows)",
+            $"App:       {AppInfo.Name} {AppInfo.Version} (Windows)",
             $"System:    {System.Runtime.InteropServices.RuntimeInformation.OSDescription}, {System.Runtime.InteropServices.RuntimeInformation.OSArchitecture}",
             "Server:    " + s.Server,
             "Org:       " + (s.Org == "" ? "—" : s.Org),
@@ -122,7 +122,7 @@ internal sealed class Watcher {
             // A failing tick is logged and the loop keeps polling every 250 ms. A PowerPoint that
             // has closed or is busy never stops the watcher.
             try { Tick(); } catch (Exception e) { Store.NoteError("powerpoint: " + e.Message); }
-            Thread.Sleep(250);
+            Thread.Sleep(AppInfo.PollMs);
         }
     }
 
