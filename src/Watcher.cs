@@ -146,11 +146,11 @@ internal sealed class Watcher {
         // An open PDF takes priority over any PowerPoint show that is running at the same time.
         if (PdfShow.Current is { } pdf) { TickPdf(pdf); return; }
         object? app = PowerPoint.Running();
-        Show? now = null; object? pres = null; object? window = null;
+        Show? now = null; object? pres = null; object? slide = null;
         if (app is not null) {
-            try { now = PowerPoint.Playing(app, out pres, out window); } catch { now = null; }
+            try { now = PowerPoint.Playing(app, out pres, out slide); } catch { now = null; }
         }
-        if (now is null || pres is null || window is null) {
+        if (now is null || pres is null || slide is null) {
             if (showing is not null) {
                 var was = showing;
                 // The show being ended is copied into a local first, because showing is set to
@@ -167,7 +167,7 @@ internal sealed class Watcher {
         if (showing is null || showing.Title != show.Title || showing.App != show.App) {
             showing = show;
             Say($"Following “{show.Title}” — slide {show.Index + 1}", following: true);
-            var first = PowerPoint.Read(window);
+            var first = PowerPoint.Read(slide);
             var firstDone = new TaskCompletionSource<JsonNode?>();
             // The first slide goes out before the deck so phones can react at once. The deck job
             // below waits on firstDone to read the server's answer, and because both jobs sit on
@@ -194,7 +194,7 @@ internal sealed class Watcher {
         } else if (show.Index != showing.Index) {
             showing = show;
             Say($"Following “{show.Title}” — slide {show.Index + 1}", following: true);
-            var s = PowerPoint.Read(window);
+            var s = PowerPoint.Read(slide);
             // The deck and pictures are captured now, so a resend of the deck uses what was
             // current at this slide change and not a later value.
             var deck = lastDeck;
