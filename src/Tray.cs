@@ -21,7 +21,7 @@ internal sealed class Tray : ApplicationContext
     private readonly ToolStripMenuItem where = new() { Enabled = false };
     private readonly ToolStripMenuItem welcome = new("Show the welcome slide…");
     private readonly ToolStripMenuItem codes = new("QR codes…");
-    private readonly ToolStripMenuItem presentPdf = new("Present…");
+    private readonly ToolStripMenuItem present = new("Present…");
     private readonly ToolStripMenuItem help = new(AppInfo.Name + " Help");
     private readonly ToolStripMenuItem report = new("Report a problem…");
     private readonly ToolStripMenuItem update = new() { Visible = false };
@@ -58,7 +58,7 @@ internal sealed class Tray : ApplicationContext
             status,
             problem,
             new ToolStripSeparator(),
-            presentPdf,
+            present,
             new ToolStripSeparator(),
             where,
             codes,
@@ -80,9 +80,9 @@ internal sealed class Tray : ApplicationContext
         settings.Click += (_, _) => ShowSettings();
         welcome.Click += (_, _) => AskWelcome();
         codes.Click += (_, _) => ShowCodes();
-        // Async handlers here are fire-and-forget; ChoosePdf catches its own failures, so nothing
+        // Async handlers here are fire-and-forget; ChooseDeck catches its own failures, so nothing
         // escapes into the message loop from that path.
-        presentPdf.Click += async (_, _) => await ChoosePdf();
+        present.Click += async (_, _) => await ChooseDeck();
         report.Click += async (_, _) => await Report();
 
         help.Click += (_, _) =>
@@ -98,13 +98,13 @@ internal sealed class Tray : ApplicationContext
 
         update.Click += (_, _) =>
         {
-            // Update is a pair of the newer version's name and the address to open; Item2 is
+            // Update is a pair of the newer version's name and the address to open; the address is
             // handed to the shell as is.
             if (Watcher.Shared.Update is { } newer)
             {
                 try
                 {
-                    Process.Start(new ProcessStartInfo(newer.Item2) { UseShellExecute = true });
+                    Process.Start(new ProcessStartInfo(newer.url) { UseShellExecute = true });
                 }
                 catch
                 {
@@ -162,11 +162,11 @@ internal sealed class Tray : ApplicationContext
 
         welcome.Enabled = watcher.IsSetUp;
         codes.Enabled = watcher.IsSetUp;
-        presentPdf.Enabled = watcher.IsSetUp;
+        present.Enabled = watcher.IsSetUp;
 
         update.Visible = watcher.Update.HasValue;
         if (watcher.Update is { } newer)
-            update.Text = "Update available: " + newer.Item1 + "…";
+            update.Text = "Update available: " + newer.version + "…";
 
         where.Text = (s.RoomName == "" ? "" : s.RoomName + " · ")
             + (s.Org == "" ? "no org" : s.Org)
@@ -178,7 +178,7 @@ internal sealed class Tray : ApplicationContext
         icon.Text = tip.Length > 63 ? tip.Substring(0, 63) : tip;
     }
 
-    private async Task ChoosePdf()
+    private async Task ChooseDeck()
     {
         // Each picture kind gets a leading star, joined by semicolons, to form the dialog's
         // pattern list.
