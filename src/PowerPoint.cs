@@ -159,7 +159,7 @@ static class PowerPoint
       private static string Name (IntPtr h)
          {
            if (h == IntPtr.Zero) return "none";
-           var b = new System.Text.StringBuilder (128);
+           var b = new StringBuilder (128);
            GetClassName (h , b , b.Capacity);
            return b + (IsWindowVisible (h) ? "" : " (hidden)");
          }
@@ -283,9 +283,8 @@ static class PowerPoint
 
       /* The text of a slide with its titles first, the speaker notes, whether the slide is hidden,
          and the alternative text of shapes that have no text of their own. */
-      public static Slide Read (dynamic slideObject)
+      public static Slide Read (dynamic slide)
          {
-           dynamic slide = slideObject;
            var body    = new List<string> ();
            var figures = new List<string> ();
 
@@ -430,11 +429,10 @@ static class PowerPoint
          }
 
 
-      public static void ExportSlide (object presentationObject , PageExport ex)
+      public static void ExportSlide (dynamic presentation , PageExport ex)
          {
            /* The slide is rendered by PowerPoint into a temporary file, which is deleted once the
               picture has been kept. */
-           dynamic presentation = presentationObject;
            // ex.Next is read as the 1-based index into Slides and then moved on, so each call
            // exports the next slide; a failed export still uses up its index and the following
            // call goes on to the next slide.
@@ -544,7 +542,7 @@ static class PowerPoint
 
                      // Stays null when the shape's own export fails, which is what sends the code
                      // on to cutting the area from the page.
-                     byte[] bytes = null!;
+                     byte[]? bytes = null;
                      var path = Path.Combine (Pictures.Folder , $"shape-{Guid.NewGuid ():N}.png");
 
                      try
@@ -589,9 +587,8 @@ static class PowerPoint
 
 
       /* The text of every slide; a slide that cannot be read is kept as an empty one */
-      public static List<Slide> Deck (dynamic presentationObject)
+      public static List<Slide> Deck (dynamic presentation)
          {
-           dynamic presentation = presentationObject;
            var deck = new List<Slide> ();
 
            var slides = presentation.Slides;
