@@ -55,8 +55,7 @@ internal sealed class PdfShow {
     /// A PDF is its pages, with the words each page holds; a picture is every picture in its folder, starting at that one;
     /// any other file is read as text, one slide per paragraph.
     public static async Task Start(string file) {
-        PdfShow? first = Current;
-        first?.End();
+        Current?.End();
         string ext = Path.GetExtension(file).ToLowerInvariant();
         PdfShow started;
         if (ext == ".pdf") {
@@ -67,8 +66,8 @@ internal sealed class PdfShow {
             if (pdf.PageCount == 0) throw new InvalidOperationException("it has no pages");
             /// PdfPig's reading may give more or fewer pages than the renderer;
             /// either way the deck shows exactly as many slides as its file has pages, each of whatever words open there.
-            while (slides.Count < (long)pdf.PageCount) slides.Add(new Slide("", "", false, ""));
-            if (slides.Count > (long)pdf.PageCount) slides.RemoveRange((int)pdf.PageCount, slides.Count - (int)pdf.PageCount);
+            while (slides.Count < pdf.PageCount) slides.Add(new Slide("", "", false, ""));
+            if (slides.Count > pdf.PageCount) slides.RemoveRange((int)pdf.PageCount, slides.Count - (int)pdf.PageCount);
             started = new PdfShow(Kind.Pdf, file, Path.GetFileNameWithoutExtension(file), slides, doc: pdf);
         } else if (PictureKinds.Contains(ext)) {
             /// Every visible picture in the chosen picture's folder, in number order.
@@ -186,8 +185,7 @@ internal sealed class PdfShow {
         if (RtlRun.IsMatch(text)) format.FormatFlags |= StringFormatFlags.DirectionRightToLeft;    /// right-to-left writing lays the slide out from its right
         float Height(float size) {           /// the text's height, wrapped to the width, at this size — GDI+'s own layout, so the same test the screen's own drawing would meet
             using Font font = new("Segoe UI", size, GraphicsUnit.Pixel);
-            SizeF laid = g.MeasureString(text, font, new SizeF(room.Width, float.MaxValue), format);
-            return laid.Height;
+            return g.MeasureString(text, font, new SizeF(room.Width, float.MaxValue), format).Height;
         }
         float lo = Math.Max(6, bh / 60f), hi = bh / 4f;
         while (hi - lo > 1)                  /// the largest size whose wrapped text still fits the room
@@ -270,9 +268,7 @@ internal sealed class PdfShow {
     static byte[]? PictureOf(UglyToad.PdfPig.Content.IPdfImage image) {
         try {
             if (image.IsImageMask || image.WidthInSamples < Smallest || image.HeightInSamples < Smallest) return null;   /// not a picture as such — a stencil of letters, or a dot
-            byte[]? png = null;
-            if (image.TryGetPng(out byte[]? png2)) png = png2;
-            else {
+            if (!image.TryGetPng(out byte[]? png)) {
                 byte[] raw = image.RawBytes.ToArray();
                 if (raw.Length > 2 && raw[0] == 0xFF && raw[1] == 0xD8) png = raw;    /// a DCT-encoded image is already a JPEG of its own
             }
