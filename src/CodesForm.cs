@@ -144,7 +144,7 @@ internal sealed class CodesForm : Form
     private async Task LoadCodes()
     {
         var cfg = Store.Settings;
-        string base_ = $"https://{cfg.Server}/org/{cfg.Org}/user";
+        string pages = $"https://{cfg.Server}/org/{cfg.Org}/user";
         var list = new List<(string title, string url)>();
         // Awaited before Settings.Pictures is read, so the start-page card follows the current
         // offer.
@@ -156,8 +156,8 @@ internal sealed class CodesForm : Form
             // Without the room's code no link can be built, so no card is added and only the
             // message shows.
             if (code == "") { note.Text = "This room's code can't be read just now — check Settings, or try again."; return; }
-            if (start) list.Add(("Start page — choose how to follow", base_ + "/room.html?room=" + code));
-            list.Add(("Text — the slide's words, large", base_ + "/slides.html?room=" + code));
+            if (start) list.Add(("Start page — choose how to follow", pages + "/room.html?room=" + code));
+            list.Add(("Text — the slide's words, large", pages + "/slides.html?room=" + code));
         }
         else
         {
@@ -165,8 +165,8 @@ internal sealed class CodesForm : Form
             // With no room chosen the links carry the organisation token, escaped for a query
             // string; with an empty token they carry no query at all.
             string key = cfg.OrgToken == "" ? "" : "?token=" + Uri.EscapeDataString(cfg.OrgToken);
-            if (start) list.Add(("Start page — choose how to follow", base_ + "/room.html" + key));
-            list.Add(("Text — the slide's words, large", base_ + "/slides.html" + key));
+            if (start) list.Add(("Start page — choose how to follow", pages + "/room.html" + key));
+            list.Add(("Text — the slide's words, large", pages + "/slides.html" + key));
         }
         foreach (var (title, url) in list) cards.Controls.Add(Card(title, url));
     }
