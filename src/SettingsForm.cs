@@ -36,32 +36,32 @@ sealed class SettingsForm : WinForms.Form
         StartPosition = WinForms.FormStartPosition.CenterScreen;
         AutoSize = true;
         AutoSizeMode = WinForms.AutoSizeMode.GrowAndShrink;
-        Padding = new(Ew(20), Ew(16), Ew(20), Ew(16));
+        Padding = new(U(20), U(16), U(20), U(16));
         try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(WinForms.Application.ExecutablePath); } catch { }
 
         // DPI-scale everything — at a scaled resolution an unscaled dialog overflows the screen
         foreach (var c in new WinForms.Control[] { server, org, email, password, room })
-        { c.Width = Ew(320); c.Margin = new(0, Ew(3), 0, Ew(3)); }
-        message.MaximumSize = new(Ew(320), 0);
-        save.Margin = new(0, Ew(10), 0, Ew(4));
+        { c.Width = U(320); c.Margin = new(0, U(3), 0, U(3)); }
+        message.MaximumSize = new(U(320), 0);
+        save.Margin = new(0, U(10), 0, U(4));
 
         var grid = new WinForms.TableLayoutPanel
         {
             ColumnCount = 2, AutoSize = true, AutoSizeMode = WinForms.AutoSizeMode.GrowAndShrink,
-            Location = new(Padding.Left, Padding.Top), Margin = System.Windows.Forms.Padding.Empty
+            Location = new(Padding.Left, Padding.Top), Margin = WinForms.Padding.Empty
         };
         grid.ColumnStyles.Add(new(WinForms.SizeType.AutoSize));
         grid.ColumnStyles.Add(new(WinForms.SizeType.AutoSize));
         void Row(string label, WinForms.Control c)
         {
-            grid.Controls.Add(new WinForms.Label { Text = label, AutoSize = true, Anchor = WinForms.AnchorStyles.Left, Margin = new(0, Ew(6), Ew(10), 0) });
+            grid.Controls.Add(new WinForms.Label { Text = label, AutoSize = true, Anchor = WinForms.AnchorStyles.Left, Margin = new(0, U(6), U(10), 0) });
             grid.Controls.Add(c);
         }
         var title = new WinForms.Label
         {
             Text = "Sign in to send your slides to talkserver.example.", AutoSize = true,
             Font = new(Font.FontFamily, Font.Size + 1.5f, System.Drawing.FontStyle.Bold),
-            Margin = new(0, 0, 0, Ew(12))
+            Margin = new(0, 0, 0, U(12))
         };
         grid.Controls.Add(title);
         grid.SetColumnSpan(title, 2);
@@ -79,7 +79,7 @@ sealed class SettingsForm : WinForms.Form
         {
             Text = "What the audience can have", AutoSize = true,
             Font = new(Font.FontFamily, Font.Size, System.Drawing.FontStyle.Bold),
-            Margin = new(0, Ew(16), 0, Ew(4))
+            Margin = new(0, U(16), 0, U(4))
         };
         grid.Controls.Add(heading);
         grid.SetColumnSpan(heading, 2);
@@ -87,16 +87,16 @@ sealed class SettingsForm : WinForms.Form
         var pin = new WinForms.TableLayoutPanel
         {
             ColumnCount = 2, AutoSize = true, AutoSizeMode = WinForms.AutoSizeMode.GrowAndShrink,
-            Margin = System.Windows.Forms.Padding.Empty
+            Margin = WinForms.Padding.Empty
         };
         pin.ColumnStyles.Add(new(WinForms.SizeType.AutoSize));
         pin.ColumnStyles.Add(new(WinForms.SizeType.AutoSize));
-        hereTitle.Margin = new(Ew(20), Ew(4), 0, Ew(4));
-        map.Size = new(Ew(420), Ew(200));
-        map.Margin = new(Ew(20), 0, 0, Ew(4));
-        hereCaption.MaximumSize = new(Ew(260), 0);
-        hereCaption.Margin = new(Ew(20), Ew(2), Ew(8), 0);
-        usePc.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left;
+        hereTitle.Margin = new(U(20), U(4), 0, U(4));
+        map.Size = new(U(420), U(200));
+        map.Margin = new(U(20), 0, 0, U(4));
+        hereCaption.MaximumSize = new(U(260), 0);
+        hereCaption.Margin = new(U(20), U(2), U(8), 0);
+        usePc.Anchor = WinForms.AnchorStyles.Top | WinForms.AnchorStyles.Left;
         pin.Controls.Add(hereTitle);
         pin.SetColumnSpan(hereTitle, 2);
         pin.Controls.Add(map);
@@ -106,12 +106,12 @@ sealed class SettingsForm : WinForms.Form
         here.Controls.Add(pin);
 
         noRoom.Text = "Only talks given in a room can be found — choose a room above, and Save.";
-        noRoom.Margin = new(Ew(20), Ew(2), 0, Ew(2));
+        noRoom.Margin = new(U(20), U(2), 0, U(2));
         foreach (var c in new WinForms.Control[] { pictures, download, nearby, noRoom, here, offerNote })
         {
-            c.MaximumSize = new(Ew(440), 0);
+            c.MaximumSize = new(U(440), 0);
             // noRoom keeps its own indented margin set just above.
-            if (c != noRoom) c.Margin = c == here ? System.Windows.Forms.Padding.Empty : new(0, Ew(2), 0, Ew(2));
+            if (c != noRoom) c.Margin = c == here ? WinForms.Padding.Empty : new(0, U(2), 0, U(2));
             grid.Controls.Add(c);
             grid.SetColumnSpan(c, 2);
         }
@@ -357,7 +357,7 @@ sealed class SettingsForm : WinForms.Form
     }
 
     /// <summary>
-    /// Design values are in 96-DPI units; at 150% scaling Ew(20) gives 30 pixels.
+    /// Design values are in 96-DPI units; at 150% scaling U(20) gives 30 pixels.
     /// </summary>
-    int Ew(int v) => Dpi.Scale(v);
+    int U(int v) => Dpi.Scale(v);
 }
