@@ -35,8 +35,8 @@ internal sealed class Watcher {
     public static bool IsNewer(string a, string than) {
         var x = Parts(a); var y = Parts(than);
         for (int i = 0; i < Math.Max(x.Length, y.Length); i++) {
-            int p = i < x.Length ? x[i] : 0, b = i < y.Length ? y[i] : 0;
-            if (p != b) return p > b;
+            int part = i < x.Length ? x[i] : 0, thanPart = i < y.Length ? y[i] : 0;
+            if (part != thanPart) return part > thanPart;
         }
         return false;
     }
