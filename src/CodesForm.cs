@@ -67,10 +67,10 @@ internal sealed class CodesForm : Form
         int U(int v) => Dpi.Scale(v);
         langsMax = j["max"]?.GetValue<int>() ?? 6;
         // A choice without a code is dropped; one without a name shows its code as the label.
-        var all = (j["choices"]?.AsArray() ?? []).Select(c => ((string?)c?["code"] ?? "", (string?)c?["name"] ?? (string?)c?["code"] ?? "")).Where(c => c.Item1 != "").ToList();
+        var all = (j["choices"]?.AsArray() ?? []).Select(c => (code: (string?)c?["code"] ?? "", name: (string?)c?["name"] ?? (string?)c?["code"] ?? "")).Where(c => c.code != "").ToList();
         var chosenNow = (j["langs"]?.AsArray() ?? []).Select(x => (string?)x ?? "").Where(x => x != "").ToList();
         // An account that offers another set gets the message instead of a list.
-        var known = all.Select(c => c.Item1).ToHashSet();
+        var known = all.Select(c => c.code).ToHashSet();
         // A saved set longer than the limit, or holding a code not offered as a choice, cannot be
         // shown as checkboxes, so only the text is shown and nothing can be toggled.
         if (chosenNow.Count > langsMax || chosenNow.Any(l => !known.Contains(l)))
