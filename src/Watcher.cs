@@ -229,7 +229,7 @@ internal sealed class Watcher {
         }
 
         if (exporting is { } exp && exp.Title == show.Title) {
-            int total = 0;
+            int total;
             // If the COM slide count fails, PowerPoint is busy: the export goes on at a later tick
             // rather than being taken as finished.
             try { total = (int)((dynamic)pres!).Slides.Count; } catch { return; }
