@@ -91,7 +91,10 @@ internal static class Store
         }
     }
 
-    public static string Read(string name) { try { return File.ReadAllText(Path.Combine(Dir, name)); } catch { return ""; } }
+    /// <summary>Reads under the writes' lock, so a write never meets the file still open for a
+    /// read, which the share rules refuse.</summary>
+    public static string Read(string name)
+    { lock (gate) { try { return File.ReadAllText(Path.Combine(Dir, name)); } catch { return ""; } } }
 
     public static void Write(string name, string text)
     { lock (gate) { Directory.CreateDirectory(Dir); File.WriteAllText(Path.Combine(Dir, name), text); } }
