@@ -48,7 +48,8 @@ public sealed class ReportTests
         {
             Report("No slides", "", "Send");
             Assert.StartsWith("The report was not sent.\n\nNo answer from http://127.0.0.1:1.", Answer("Yes"));
-            var mail = App.OnUi(Clipboard.GetText);
+            var mail = "";
+            App.Until(() => (mail = App.OnUi(Clipboard.GetText)).Contains("No slides"));
             Assert.StartsWith("To: support@helpdesk.example\r\nSubject: [Solneno W.0.20] Problem report — demo\r\n\r\nWhat happened:\r\nNo slides\r\n", mail);
             Assert.Contains("Server:    http://127.0.0.1:1", mail);
 
